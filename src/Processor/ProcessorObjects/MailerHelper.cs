@@ -5,8 +5,10 @@ using iTimeBusinessLayer.Repository.SelfService.Employee;
 using ISYSLogging;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net;
+using System.Net.Mail;
 
 namespace Processor.ProcessorObjects
 {
@@ -147,6 +149,37 @@ namespace Processor.ProcessorObjects
             }
 
             return result;
+        }
+    }
+
+    /// <summary>
+    /// Sends one HTML email through the SMTP server of the settings.
+    /// </summary>
+    class MailerHelper
+    {
+        private readonly string _to;
+        private readonly string _subject;
+        private readonly string _htmlBody;
+        private readonly string _fromName;
+
+        public MailerHelper(string to, string subject, string htmlBody, string fromName)
+        {
+            _to = to;
+            _subject = subject;
+            _htmlBody = htmlBody;
+            _fromName = fromName;
+        }
+
+        public void SendEmail()
+        {
+            using (SmtpClient client = new SmtpClient(ConfigurationManager.AppSettings["SMTPHost"], int.Parse(ConfigurationManager.AppSettings["SMTPPort"])))
+            using (MailMessage mail = new MailMessage(new MailAddress(ConfigurationManager.AppSettings["SMTPFromAddress"], _fromName), new MailAddress(_to)))
+            {
+                mail.Subject = _subject;
+                mail.Body = _htmlBody;
+                mail.IsBodyHtml = true;
+                client.Send(mail);
+            }
         }
     }
 }
