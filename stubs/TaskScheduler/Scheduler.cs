@@ -1,5 +1,6 @@
 // Stand-in for the ISYS scheduler library: each task runs on the thread pool at once and then every
 // interval, never twice at the same time; an exception is written out and the schedule goes on.
+// Stop waits for the runs under way.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -65,7 +66,13 @@ namespace TaskScheduler
             lock (_timers)
             {
                 _started = false;
-                _timers.ForEach(x => x.Dispose());
+                foreach (Timer timer in _timers)
+                {
+                    using (ManualResetEvent done = new ManualResetEvent(false))
+                    {
+                        if (timer.Dispose(done)) done.WaitOne();
+                    }
+                }
                 _timers.Clear();
             }
         }

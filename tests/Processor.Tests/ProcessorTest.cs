@@ -30,7 +30,11 @@ namespace Processor.Tests
             {
                 while (true)
                 {
-                    Receive(smtp.AcceptTcpClient());
+                    try
+                    {
+                        Receive(smtp.AcceptTcpClient());
+                    }
+                    catch (IOException) { }
                 }
             }) { IsBackground = true }.Start();
         }
