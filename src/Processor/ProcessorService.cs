@@ -36,6 +36,7 @@ namespace Processor
             catch (Exception ex)
             {
                 ISYSLog.Exception(ex.Message, "Processor Start", ex);
+                throw;
             }
         }
 

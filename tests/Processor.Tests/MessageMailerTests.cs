@@ -28,7 +28,7 @@ namespace Processor.Tests
         public void MessagesWithNoRecipientOrRefusedAreMarkedFailedAndNotPickedUpAgain()
         {
             Sql("INSERT INTO Employee (EMP_ClockNumber, EMP_Forename, EMP_Surname, EMP_Email) VALUES (1, 'No', 'Body', NULL), (2, 'Re', 'Fused', 'refused@itime.example')");
-            Sql("INSERT INTO SS_Message (SSM_Author_ClockNumber, SSM_Recipient_ClockNumber, SSM_Subject, SSM_Body) VALUES (1, NULL, 'S1', 'From No'), (NULL, 2, 'S2', 'To Re')");
+            Sql("INSERT INTO SS_Message (SSM_Author_ClockNumber, SSM_Recipient_ClockNumber, SSM_Subject, SSM_Body) VALUES (1, NULL, 'S1', 'From No'), (1, NULL, 'S1', 'Again from No'), (NULL, 2, 'S2', 'To Re')");
 
             MessageMailer.Instance.SendEmails();
             Sql("INSERT INTO SubDepartment (SDP_Code, SDP_Email) VALUES ('S1', 'sub@itime.example')");
@@ -36,7 +36,8 @@ namespace Processor.Tests
             MessageMailer.Instance.SendEmails();
 
             Assert.Equal("F|Could not find a recipient email for Supervisor, Department or Sub Department.", Rows(Results)[0]);
-            Assert.StartsWith("F|Failed to send email to refused@itime.example because: ", Rows(Results)[1]);
+            Assert.Equal(Rows(Results)[0], Rows(Results)[1]);
+            Assert.StartsWith("F|Failed to send email to refused@itime.example because: ", Rows(Results)[2]);
             Assert.Empty(Mails);
         }
     }

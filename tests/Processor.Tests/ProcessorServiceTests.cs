@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
@@ -29,6 +30,24 @@ namespace Processor.Tests
 
             Assert.Equal(new[] { "1|N", "2|Y" }, Rows("SELECT EMP_ClockNumber, EMP_SS_Employee FROM Employee ORDER BY EMP_ClockNumber"));
             Assert.Equal(new[] { "3" }, Rows("SELECT SHF_ClockNumber FROM Shift"));
+        }
+
+        [Fact]
+        public void StartFailsWhenATaskCannotBeScheduled()
+        {
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+            settings["PeriodEmployeeLeftCheckHours"] = "1000000000";
+            ProcessorService service = new ProcessorService();
+            try
+            {
+                Assert.Throws<ArgumentOutOfRangeException>(() => service.Start());
+            }
+            finally
+            {
+                service.Stop();
+                settings["PeriodEmployeeLeftCheckHours"] = "4";
+            }
         }
 
         [Fact]

@@ -84,7 +84,7 @@ namespace Processor.ProcessorObjects
                         {
                             message.SendFail("Could not find a recipient email for Supervisor, Department or Sub Department.");
                             ISYSLog.Debug("Could not find a recipient email for Supervisor, Department or Sub Department.", nameof(FromEmployees));
-                            return;
+                            continue;
                         }
 
                         string result = Send(message, supervisorEmail, null);
