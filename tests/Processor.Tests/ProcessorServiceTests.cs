@@ -37,6 +37,7 @@ namespace Processor.Tests
         {
             NameValueCollection settings = ConfigurationManager.AppSettings;
             typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+            string period = settings["PeriodEmployeeLeftCheckHours"];
             settings["PeriodEmployeeLeftCheckHours"] = "1000000000";
             ProcessorService service = new ProcessorService();
             try
@@ -46,7 +47,7 @@ namespace Processor.Tests
             finally
             {
                 service.Stop();
-                settings["PeriodEmployeeLeftCheckHours"] = "4";
+                settings["PeriodEmployeeLeftCheckHours"] = period;
             }
         }
 
