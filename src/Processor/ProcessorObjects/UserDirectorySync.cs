@@ -54,8 +54,8 @@ namespace Processor.ProcessorObjects
         public void CheckLeftEmployees()
         {
             ISYSLogging.ISYSLog.Debug("Begin", "CheckingLeftEmployees", ISYSLogging.VerbosityLevel.Basic);
-            var DeactivatedEmployees = EmployeesRepository.Instance.DeactivateAllActiveLeftEmployees();
-            ISYSLogging.ISYSLog.Debug($"{DeactivatedEmployees} Left Employees set to be deactivated", "CheckingLeftEmployees", ISYSLogging.VerbosityLevel.Basic);
+            var deactivatedCount = EmployeesRepository.Instance.DeactivateAllActiveLeftEmployees();
+            ISYSLogging.ISYSLog.Debug($"{deactivatedCount} Left Employees set to be deactivated", "CheckingLeftEmployees", ISYSLogging.VerbosityLevel.Basic);
             ISYSLogging.ISYSLog.Debug("End", "CheckingLeftEmployees", ISYSLogging.VerbosityLevel.Basic);
         }
 
